@@ -1,0 +1,39 @@
+using System;
+using System.Windows;
+
+namespace SimStore {
+	/// <summary>
+	/// Each Create builds a fresh TWindow through its parameterless constructor, wrapped so callers
+	/// see only IView.
+	/// </summary>
+	public class ViewFactoryWindow<TWindow> : IViewFactory where TWindow : Window {
+		public IView Create() {
+			var window = new ViewWindow((TWindow)Activator.CreateInstance(typeof(TWindow)));
+			return window;
+		}
+
+		private class ViewWindow : IView {
+			private TWindow window;
+
+			public ViewWindow(TWindow window) {
+				this.window = window;
+			}
+			public void Show() {
+				window.Show();
+			}
+			public void ShowModal() {
+				window.ShowDialog();
+			}
+			public void Close() {
+				window.Close();
+			}
+			public void BringIntoView() {
+				window.Focus();
+			}
+			public object DataContext {
+				get { return window.DataContext; }
+				set { window.DataContext = value; }
+			}
+		}
+	}
+}
