@@ -1,6 +1,5 @@
 using Lleap.EventHub.Handler.Services;
 using Newtonsoft.Json;
-using Sanity.Linq;
 using Simbox.Client;
 using SimStore.SimStore2020;
 using SimStore.SimStore2020.API_Dataformat;

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using SimBox_Manager.Configuration;
 using System;
 using System.Collections.Generic;
 using System.IO;

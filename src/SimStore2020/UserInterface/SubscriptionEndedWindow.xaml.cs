@@ -6,7 +6,6 @@ using System.Windows.Navigation;
 using Microsoft.Win32;
 
 using System.Diagnostics;
-using SimStore.Models;
 
 namespace SimStore.SimStore2020.UserInterface
 {

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Diagnostics;
-using SimStore.Models;
 
 namespace SimStore.SimStore2020.UserInterface
 {
