@@ -1,0 +1,6 @@
+namespace SimStore.SimStore2020.API_Dataformat
+{
+    public class TrainingDisciplines
+    {
+    }
+}
