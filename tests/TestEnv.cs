@@ -64,7 +64,7 @@ namespace SimStore.Tests
             config.Save(ConfigurationSaveMode.Modified);
             ConfigurationManager.RefreshSection("appSettings");
 
-            new ContentServer.ContentServer(port, ServerData).Start();
+            new SimStore.Stubs.ContentServer(port, ServerData).Start();
         }
 
         /// <summary>
