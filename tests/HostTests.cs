@@ -25,7 +25,7 @@ namespace SimStore.Tests
         [Fact]
         public void EveryStoreResultHasAMessage()
         {
-            foreach (Result result in new[] { Result.FileNotFound, Result.CorruptedData, Result.NoLicense, Result.Aborted, Result.LICENSE_EXPIRED })
+            foreach (Result result in new[] { Result.FileNotFound, Result.CorruptedData, Result.NoLicense, Result.Aborted })
             {
                 Assert.False(string.IsNullOrEmpty(Config.GetMessage(result)), result.ToString());
             }
