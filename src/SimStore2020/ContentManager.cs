@@ -78,14 +78,7 @@ namespace SimStore.SimStore2020
             }
             Collections.UserID = userId;
             Collections.StorageTime = DateTime.Now;
-            try
-            {
-                Collections.DeviceID = HardwareValues.getUuid();
-            }
-            catch (Exception e)
-            {
-                Log.Error(e, "Error getting uuid");
-            }
+            Collections.DeviceID = LoginDataManager.GetDeviceID();
             CryptHelper.EncryptStorageFile(GetStorageFile(userId), JsonConvert.SerializeObject(Collections));
         }
 
@@ -134,9 +127,13 @@ namespace SimStore.SimStore2020
             foreach (ScenarioFile file in scenario?.scenarioFiles ?? new List<ScenarioFile>())
             {
                 string title = file?.title ?? "";
-                if (ScenarioExtensions.Any(ext => title.EndsWith(ext, StringComparison.OrdinalIgnoreCase)) && File.Exists(GetScenarioFile(scenario, title)))
+                if (ScenarioExtensions.Any(ext => title.EndsWith(ext, StringComparison.OrdinalIgnoreCase)))
                 {
-                    return GetScenarioFile(scenario, title);
+                    string path = GetScenarioFile(scenario, title);
+                    if (File.Exists(path))
+                    {
+                        return path;
+                    }
                 }
             }
             return null;

@@ -98,7 +98,10 @@ namespace SimStore.SimStore2020
             CryptHelper.EncryptStorageFile(file, JsonConvert.SerializeObject(data));
         }
 
-        private static string GetDeviceID()
+        /// <summary>
+        /// This machine's id for stamping stored records, or "" when it cannot be read.
+        /// </summary>
+        internal static string GetDeviceID()
         {
             try
             {
