@@ -166,7 +166,7 @@ namespace SimStore
             try
             {
                 // The registry value falls back to "en", and a lang= argument below overrides it.
-                lang = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\Laerdal Medical\" + "Laerdal Instructor Application\\Languages\\Instructor Application", "Selected", "en") as string;
+                lang = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\Laerdal Medical\" + "Laerdal Instructor Application\\Languages\\Instructor Application", "Selected", "en") as string ?? "en";
             }
             catch { }
 
@@ -177,7 +177,7 @@ namespace SimStore
                 if (arg.StartsWith("product="))
                     productName = arg.Substring("product=".Length);
                 if (arg.StartsWith("version="))
-                    productVersion = double.Parse(arg.Substring("version=".Length));
+                    productVersion = double.Parse(arg.Substring("version=".Length), CultureInfo.InvariantCulture);
                 if (arg.StartsWith("command="))
                     command = arg.Substring("command=".Length);
             }
@@ -228,8 +228,8 @@ namespace SimStore
                 try
                 {
                     Result res = SimboxManager.SyncTick(out updateCount, out syncInfo, out removedScenarios);
-                    // WaitTimeout polls again at once and skips the 2-second check below.
-                    if (res == Result.WaitTimeout)
+                    // WaitTimeout polls again at once until the 2-second check below gives up.
+                    if (res == Result.WaitTimeout && (DateTime.Now - startT1).TotalSeconds <= 2)
                         continue;
                     else if (res == Result.UpdateAvailable)
                     {
@@ -309,9 +309,8 @@ namespace SimStore
             get
             {
                 FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
-                // The minor part is scaled by 0.1, so 13.2 becomes 13 + 0.2. A minor part of 10 or
-                // more carries into the major part: 13.10 gives 14.0.
-                return versionInfo.ProductMajorPart + 0.1 * versionInfo.ProductMinorPart;
+                // Read as a version= argument is, so 13.2 gives 13.2 and 13.10 gives 13.1.
+                return double.Parse(versionInfo.ProductMajorPart + "." + versionInfo.ProductMinorPart, CultureInfo.InvariantCulture);
             }
         }
 

@@ -16,7 +16,7 @@ namespace SimStore
       {
         // The resource key is "Result" plus the enum name. For example, LICENSE_EXPIRED gives
         // "ResultLICENSE_EXPIRED".
-        return Resources.ResourceManager.GetString("Result" + result.ToString());
+        return Resources.ResourceManager.GetString("Result" + result.ToString()) ?? Resources.UnknownErrorCode;
       }
       catch
       {
@@ -66,7 +66,7 @@ namespace SimStore
 
     public void BeginInvoke(Action action)
     {
-      this.dispatcher.Invoke(action);
+      this.dispatcher.BeginInvoke(DispatcherPriority.Normal, action);
     }
   }
 

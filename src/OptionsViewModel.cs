@@ -70,6 +70,7 @@ namespace SimStore {
 			// Reads the http open command, drops quotes and lowercases it; a missing key throws
 			// here, and StartProcess catches that.
 			string browserPath = browserKey.GetValue(null).ToString().ToLower().Replace("\"", "");
+			browserKey.Close();
 
 			// Adjust the returned string to match with the syntax of the Process Start method
 			return browserPath.Substring(0, browserPath.IndexOf(".exe")+4);
@@ -83,18 +84,21 @@ namespace SimStore {
 		{
 			try
 			{
-				new Process
+				using (var process = new Process
 				{
 					StartInfo = new ProcessStartInfo(GetSystemDefaultBrowser(), URL)
 					{
 						UseShellExecute = false,
 						CreateNoWindow = true
 					}
-				}.Start();
+				})
+				{
+					process.Start();
+				}
 			}
 			catch
 			{
-				Process.Start(URL);
+				Process.Start(URL)?.Dispose();
 			}
 		}
 		private void OnRegister() {

@@ -235,6 +235,8 @@ namespace SimStore
 
     private void OnRequestClose()
     {
+      SimboxManager.OnWhitelistUpdated -= this.SimboxManager_OnWhitelistUpdated;
+      SimboxManager.OnFileDownloaded -= this.SimboxManager_OnFileDownloaded;
       EventHandler handler = this.RequestClose;
       if (handler != null)
       {
@@ -252,6 +254,12 @@ namespace SimStore
 
     public void StartSync()
     {
+      // A resync starts from an empty bar and no errors, with its handlers added once.
+      this.percentage = 2;
+      this.OnPropertyChanged(() => this.Percentage);
+      this.HasErrors = false;
+      SimboxManager.OnWhitelistUpdated -= this.SimboxManager_OnWhitelistUpdated;
+      SimboxManager.OnFileDownloaded -= this.SimboxManager_OnFileDownloaded;
       SimboxManager.OnWhitelistUpdated += this.SimboxManager_OnWhitelistUpdated;
       SimboxManager.OnFileDownloaded += this.SimboxManager_OnFileDownloaded;
 

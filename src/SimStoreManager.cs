@@ -122,8 +122,8 @@ namespace SimStore
       get
       {
         FileVersionInfo fileVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
-        // For example, product version 2.5 gives 2.5.
-        return fileVersion.ProductMajorPart + (0.1 * fileVersion.ProductMinorPart);
+        // For example, product version 2.5 gives 2.5, and 2.10 gives 2.1.
+        return double.Parse(fileVersion.ProductMajorPart + "." + fileVersion.ProductMinorPart, System.Globalization.CultureInfo.InvariantCulture);
       }
     }
 
@@ -141,8 +141,9 @@ namespace SimStore
         return false;
       }
 
-      // A cached path is reused while its file still exists and still contains the guid. The file
-      // name is lowercased but the guid is not, so only a lowercase guid can match.
+      // A cached path is reused while its file still exists and still contains the guid. Both are
+      // compared lowercased.
+      guid = guid.ToLower();
       if ((output != null) && output.ToLower().Contains(guid) && File.Exists(output))
       {
         return true;

@@ -90,7 +90,7 @@ namespace SimStore
       // viewer if none exists.
       string overrideContent = Path.GetDirectoryName(supportMaterialMovie) + Path.DirectorySeparatorChar
         + Path.GetFileNameWithoutExtension(supportMaterialMovie) + "."
-        + Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName + "."
+        + Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName
         + Path.GetExtension(supportMaterialMovie);
       if (File.Exists(overrideContent))
       {

@@ -28,6 +28,7 @@ namespace SimStore {
 				window.Close();
 			}
 			public void BringIntoView() {
+				window.Activate();
 				window.Focus();
 			}
 			public object DataContext {

@@ -105,13 +105,21 @@ namespace SimStore
                 //
                 while ((theEntry = s.GetNextEntry()) != null)
                 {
-                    entries.Add(theEntry.Name);
+                    // Folders are made as their files are extracted.
+                    if (theEntry.IsFile)
+                    {
+                        entries.Add(theEntry.Name);
+                    }
                 }
-                s.Close();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                latestErrorMessage = "Unzip file failed: " + e.Message;
                 return false;
+            }
+            finally
+            {
+                s.Close();
             }
 
             try
@@ -121,12 +129,17 @@ namespace SimStore
                 //
                 foreach (string entryName in entries)
                 {
-                    getFileFromZipArchive(_sourceFileName, entryName, _targetFolderPath);
+                    // getFileFromZipArchive has set latestErrorMessage.
+                    if (!getFileFromZipArchive(_sourceFileName, entryName, _targetFolderPath))
+                    {
+                        return false;
+                    }
                 }
 
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                latestErrorMessage = "Unzip file failed: " + e.Message;
                 return false;
             }
 
@@ -258,8 +271,14 @@ namespace SimStore
                     }
                 }
             }
-            catch
+            catch (Exception e)
             {
+                if (archive != null)
+                {
+                    archive.Close();
+                }
+                latestErrorMessage = "Error when reading zip archive: " + e.Message;
+                return null;
             }
             if (archive != null)
             {
@@ -342,7 +361,13 @@ namespace SimStore
                     var buffer = new byte[size];
                     while (readResult < size)
                     {
-                        readResult += inputStream.Read(buffer, readResult, size - readResult);
+                        int read = inputStream.Read(buffer, readResult, size - readResult);
+                        // A truncated entry ends before its recorded size.
+                        if (read <= 0)
+                        {
+                            throw new EndOfStreamException("The entry ends before its size");
+                        }
+                        readResult += read;
                     }
                     fileToCreate.Write(buffer, 0, size);
                 }
@@ -421,9 +446,15 @@ namespace SimStore
             // names, so two zipFolder calls on the singleton must not overlap.
             baseFolder = _folder.FullName;
             ZipOutputStream zipper = new ZipOutputStream(File.Create(_targetFileName));
-            writeFolderToZipRecursiveCall(_folder, zipper);
-            zipper.Finish();
-            zipper.Close();
+            try
+            {
+                writeFolderToZipRecursiveCall(_folder, zipper);
+                zipper.Finish();
+            }
+            finally
+            {
+                zipper.Close();
+            }
         }
 
         //

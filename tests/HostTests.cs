@@ -1,4 +1,6 @@
 using System.Runtime.Serialization;
+using System.Threading.Tasks;
+using System.Windows.Threading;
 using Simbox.Client;
 using Xunit;
 
@@ -29,6 +31,31 @@ namespace SimStore.Tests
             {
                 Assert.False(string.IsNullOrEmpty(Config.GetMessage(result)), result.ToString());
             }
+        }
+
+        [Fact]
+        public void BeginInvokeQueuesWhileTheUiThreadIsBusy()
+        {
+            // This thread's dispatcher runs nothing until it is free, as a waiting UI thread.
+            var context = new ContextDispatcher(Dispatcher.CurrentDispatcher);
+            bool ran = false;
+
+            Assert.True(Task.Run(() => context.BeginInvoke(() => ran = true)).Wait(5000));
+            Assert.False(ran);
+        }
+
+        [Fact]
+        public void ResynchronizingStartsWithAnEmptyBarAndNoErrors()
+        {
+            var progress = new ProgressViewModel();
+            progress.Percentage = 100;
+            progress.HasErrors = true;
+
+            progress.Resynchronize.Execute(null);
+            SimboxManager.SyncAbort();
+
+            Assert.True(progress.Percentage < 100);
+            Assert.False(progress.HasErrors);
         }
 
         [Fact]

@@ -68,6 +68,39 @@ namespace SimStore.Tests
             Assert.Contains("outside the target folder", ZipManager.get().getLatestErrorMessage());
 
             Assert.False(ZipManager.get().getFileFromZipArchive(zip, "missing.txt", target));
+
+            // Unzipping the whole archive fails on the entry that climbs out; a folder entry is
+            // no failure.
+            Assert.False(ZipManager.get().unZipFile(zip, Path.Combine(dir, "all")));
+            Assert.Contains("outside the target folder", ZipManager.get().getLatestErrorMessage());
+            Assert.True(ZipManager.get().unZipFile(MakeZip(("data/", new byte[0]), ("data/a.txt", new byte[] { 65 })), Path.Combine(dir, "all")));
+        }
+
+        [Fact]
+        public void AnEntryShorterThanItsSizeFailsToExtract()
+        {
+            Directory.CreateDirectory(dir);
+            string zip = Path.Combine(dir, "short.zip");
+            using (var s = new ZipOutputStream(File.Create(zip)) { UseZip64 = UseZip64.Off })
+            {
+                s.PutNextEntry(new ZipEntry("a.txt") { Size = 7 });
+                s.Write(Encoding.UTF8.GetBytes("patient"), 0, 7);
+            }
+            byte[] data = File.ReadAllBytes(zip);
+            // Both headers claim 70 bytes where 7 are stored.
+            for (int i = 0; i + 4 <= data.Length; i++)
+            {
+                uint signature = System.BitConverter.ToUInt32(data, i);
+                if (signature == 0x04034b50 || signature == 0x02014b50)
+                {
+                    data[i + (signature == 0x04034b50 ? 22 : 24)] = 70;
+                }
+            }
+            File.WriteAllBytes(zip, data);
+
+            var extract = System.Threading.Tasks.Task.Run(() => ZipManager.get().getFileFromZipArchive(zip, "a.txt", Path.Combine(dir, "short")));
+            Assert.True(extract.Wait(10000));
+            Assert.False(extract.Result);
         }
 
         [Fact]

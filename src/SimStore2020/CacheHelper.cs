@@ -6,8 +6,8 @@ using System.Security.Cryptography;
 namespace SimStore.SimStore2020
 {
     /// <summary>
-    /// Persists the MSAL token cache to one file per executable, encrypted for the current Windows
-    /// user.
+    /// Persists the MSAL token cache to one file per executable and Windows user, encrypted for
+    /// that user.
     /// </summary>
     static class CacheHelper
     {
@@ -15,7 +15,7 @@ namespace SimStore.SimStore2020
         /// The file name is the executable's name plus ".msalcache.bin", for example
         /// "App.exe.msalcache.bin".
         /// </summary>
-        public static readonly string CacheFilePath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "Zalrevel Medical", "SimSW", Path.GetFileName(Assembly.GetExecutingAssembly().Location) + ".msalcache.bin");
+        public static readonly string CacheFilePath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Zalrevel Medical", "SimSW", Path.GetFileName(Assembly.GetExecutingAssembly().Location) + ".msalcache.bin");
         /// <summary>
         /// Serializes reads and writes of the cache file between threads in this process.
         /// </summary>

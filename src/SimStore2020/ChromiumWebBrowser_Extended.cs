@@ -33,18 +33,20 @@ namespace SimStore.SimStore2020
         private bool GetKeyboardPresent()
         {
             bool isPresent = false;
-            var mo = new ManagementObjectSearcher("Select * from Win32_Keyboard");
-            var moc = mo.Get();
-            foreach (var mbo in moc)
+            using (var mo = new ManagementObjectSearcher("Select * from Win32_Keyboard"))
+            using (var moc = mo.Get())
             {
-                foreach (var mbop in ((ManagementObject)mbo).Properties)
+                foreach (var mbo in moc)
                 {
-                    if (Convert.ToString(mbop.Value).Contains("USB"))
+                    foreach (var mbop in ((ManagementObject)mbo).Properties)
                     {
-                        isPresent = true;
-                        // This break leaves only the property loop; the remaining keyboards are
-                        // still scanned, which does not change the result.
-                        break;
+                        if (Convert.ToString(mbop.Value).Contains("USB"))
+                        {
+                            isPresent = true;
+                            // This break leaves only the property loop; the remaining keyboards
+                            // are still scanned, which does not change the result.
+                            break;
+                        }
                     }
                 }
             }
@@ -62,8 +64,9 @@ namespace SimStore.SimStore2020
                     try
                     {
                         var path = System.IO.Path.Combine("C:\\Program Files\\Common Files\\Microsoft Shared\\ink", "TabTip.exe");
-                        // Each request starts another process and the reference to the previous
-                        // one is overwritten.
+                        // Each request starts another process; the handle of the previous one is
+                        // released.
+                        processToStart?.Dispose();
                         processToStart = Process.Start(path);
                     }
                     catch (Exception ex)

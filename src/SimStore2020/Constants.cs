@@ -1,3 +1,5 @@
+using System.Configuration;
+
 namespace SimStore.SimStore2020
 {
     public static class Constants
@@ -47,10 +49,11 @@ namespace SimStore.SimStore2020
         public const string GIGYA_ADDRESS_SCOPE_BODY = "&scope=";
         public const string GIGYA_ADDRESS_TAIL = "&redirect_uri=https://localhost:5050";
 
-        // Secrets and keys are not part of the source.
-        public const string GIGYA_SECRET_KEY = "";
-        public const string LOGOUTSECRETKEY = "";
-        public const string USER_KEY = "";
-        public const string USERKEY = "";
+        // Secrets and keys are not part of the source: the settings signInUserKey and
+        // signInUserSecret give the key and secret that sign the sign-in requests (default empty).
+        public static readonly string GIGYA_SECRET_KEY = ConfigurationManager.AppSettings.Get("signInUserSecret") ?? "";
+        public static readonly string LOGOUTSECRETKEY = GIGYA_SECRET_KEY;
+        public static readonly string USER_KEY = ConfigurationManager.AppSettings.Get("signInUserKey") ?? "";
+        public static readonly string USERKEY = USER_KEY;
     }
 }

@@ -23,9 +23,9 @@ namespace SimStore.SimStore2020
 				switch (redistributableVersion)
 				{
 					case RedistributablePackageVersion.VC2015to2019x86:
-						// Both 2015-2019 cases read the same RuntimeMinimum key, so within one
-						// process their results always agree.
-						RegistryKey installed2015updated = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\DevDiv\VC\Servicing\14.0\RuntimeMinimum", false);
+						// Both 2015-2019 cases read the RuntimeMinimum key, each in the registry view
+						// of its architecture.
+						RegistryKey installed2015updated = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Microsoft\DevDiv\VC\Servicing\14.0\RuntimeMinimum", false);
 						if (installed2015updated == null)
 						{
 							return false;
@@ -37,7 +37,7 @@ namespace SimStore.SimStore2020
 						}
 						break;
 					case RedistributablePackageVersion.VC2015to2019x64:
-						RegistryKey installed2015x64updated = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\DevDiv\VC\Servicing\14.0\RuntimeMinimum", false);
+						RegistryKey installed2015x64updated = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\Microsoft\DevDiv\VC\Servicing\14.0\RuntimeMinimum", false);
 						if (installed2015x64updated == null)
 						{
 							return false;

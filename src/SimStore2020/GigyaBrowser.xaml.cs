@@ -130,7 +130,12 @@ namespace SimStore.SimStore2020
                 // The token request, profile request and long-lived token call run in this order,
                 // because each needs the result of the previous one.
                 Data = Task.Run(async () => await launchAPI()).Result;
-                _userdata = Task.Run(async () => await UserInfo()).Result;
+                _userdata = Data != null ? Task.Run(async () => await UserInfo()).Result : null;
+                // A refused code or token leaves the window open on the error, signed out.
+                if (_userdata == null)
+                {
+                    return;
+                }
                 LastLoginTime();
                 Dispatcher currDispat = System.Windows.Application.Current.Dispatcher;
 
@@ -139,13 +144,9 @@ namespace SimStore.SimStore2020
                     {
                         chromeB.Stop();
 
-                        // Kills every CefSharp subprocess on the machine by name, not only this
-                        // window's.
-                        Process[] Processlist = Process.GetProcessesByName("CefSharp.BrowserSubprocess");
-                        foreach (Process process in Processlist)
-                        {
-                            process.Kill();
-                        }
+                        // Ends this window's browser and its subprocess; Cef stays usable for the
+                        // next window and other programs' browsers are left alone.
+                        chromeB.Dispose();
 
                         Close();
 
@@ -156,7 +157,7 @@ namespace SimStore.SimStore2020
 
         /// <summary>
         /// Exchanges the authorization code for tokens, authenticating the client with HTTP Basic
-        /// id:secret.
+        /// id:secret; null when the provider refuses.
         /// </summary>
         public async Task<GigyaLogin> launchAPI()
         {
@@ -179,6 +180,10 @@ namespace SimStore.SimStore2020
             HttpContent formUrlEncodedContent = new FormUrlEncodedContent(accessTokenDict);
 
             var resp = await client.PostAsync("https://fidm.eu1.gigya.com/oidc/op/v1.0/" + _apiKey + "/token", formUrlEncodedContent);
+            if (!resp.IsSuccessStatusCode)
+            {
+                return null;
+            }
             var respBody = await resp.Content.ReadAsStringAsync();
 
             GigyaLogin GigyaLogin = JsonConvert.DeserializeObject<GigyaLogin>(respBody);
@@ -187,7 +192,7 @@ namespace SimStore.SimStore2020
 
         /// <summary>
         /// Reads the user's claims with the access token from launchAPI, so Data must already be
-        /// set.
+        /// set; null when the provider refuses.
         /// </summary>
         public async Task<UserData> UserInfo()
         {
@@ -198,6 +203,10 @@ namespace SimStore.SimStore2020
             HttpContent formUrlEncodedContent = new FormUrlEncodedContent(accessTokenDict);
 
             var resp = await client1.PostAsync("https://fidm.eu1.gigya.com/oidc/op/v1.0/" + _apiKey + "/userinfo", formUrlEncodedContent);
+            if (!resp.IsSuccessStatusCode)
+            {
+                return null;
+            }
             var respBody = await resp.Content.ReadAsStringAsync();
 
             UserData UserData = JsonConvert.DeserializeObject<UserData>(respBody);

@@ -107,7 +107,7 @@ namespace SimStore.SimStore2020
             }
             set
             {
-                _isSwitchUserInProgress = false;
+                _isSwitchUserInProgress = value;
             }
         }
         private SimStore2020Manager()
@@ -153,18 +153,20 @@ namespace SimStore.SimStore2020
 
         public bool CheckForInternetConnection()
         {
-            var client = new WebClient();
-            try
+            using (var client = new WebClient())
             {
-                using (client.OpenRead("https://content-portal.example/"))
+                try
                 {
-                    return true;
+                    using (client.OpenRead("https://content-portal.example/"))
+                    {
+                        return true;
+                    }
                 }
-            }
-            catch (Exception ex)
-            {
-                Log.Error("No Internet connection avaialable: Details " + ex.Message.ToString());
-                return false;
+                catch (Exception ex)
+                {
+                    Log.Error("No Internet connection avaialable: Details " + ex.Message.ToString());
+                    return false;
+                }
             }
         }
 
@@ -331,7 +333,7 @@ namespace SimStore.SimStore2020
                             collectionsSimplified = Task.Run(() => GetSimplifiedCollections(collectionID)).Result;
                         }
 
-                        if (collectionsSimplified != null)
+                        if (collectionsSimplified?.Collections != null)
                         {
                             foreach (var _collectionSimplfied in collectionsSimplified.Collections)
                             {
@@ -358,7 +360,8 @@ namespace SimStore.SimStore2020
             {
                 var result = Task.Run(async () => await _api.GetCollectionsSimplified(collectionGuid));
 
-                if (result == null)
+                // A failed fetch keeps the collections already loaded.
+                if (result.Result == null)
                 {
                     return null;
                 }
@@ -703,8 +706,9 @@ namespace SimStore.SimStore2020
 
             if (CheckForInternetConnection()) 
             {
-                // The current user is remembered so that a failed switch can roll back to it.
-                _LastLoginData = _loginData;
+                // A copy of the current user is remembered so that a failed switch can roll back to
+                // it; the sign-in that follows changes _loginData in place.
+                _LastLoginData = JsonConvert.DeserializeObject<LoginData>(JsonConvert.SerializeObject(_loginData));
 
                 // if logged from another device with same login id, don't update the login information from backup.
                 // this is in addition to device id check in backup function.
@@ -741,6 +745,7 @@ namespace SimStore.SimStore2020
             }
             else
             {
+                _syncInProgress = false;
                 if (_loginUserData.Email_ID != null)
                 {
                     // Offline, the chosen account is stored as offline-signed-in and reloaded. It
@@ -748,7 +753,6 @@ namespace SimStore.SimStore2020
                     _loginUserData.OfflineButSignedIn = true;
                     _loginDataManager.StoreDataToStorageFile(_loginUserData);
                     _loginDataManager.UpdateFromStorageFile(ref _loginData);
-                    _syncInProgress = false;
 
                     if (_loginData.IsLoggedIn) 
                     {
@@ -941,6 +945,7 @@ namespace SimStore.SimStore2020
                         if (Login())
                         {
                             Log.Info("User has successfully logged in back after being Automatically Signed out");
+                            loggedIn = true;
                         }
                         else
                         {
@@ -1427,7 +1432,7 @@ namespace SimStore.SimStore2020
 
                     return new SyncResult() { UpdatesFound = false };
                 }    
-                var result = _content.Sync(progressCallback, _api, _loginData.UserID);    
+                var result = _content.Sync(progressCallback, _api, _loginData.UserID).Result;
                 _syncInProgress = false;
                 // The login is reloaded before SyncTime is stamped, so values saved during the
                 // sync are not overwritten. SyncTime is the starting point for counting offline
@@ -1437,7 +1442,7 @@ namespace SimStore.SimStore2020
                 _loginDataManager.StoreDataToStorageFile(_loginData);
                 // The backup copy is updated with the new sync time too.
                 _loginDataManager.BackupUsersToStorageUpdate(_LoginData, false, true);
-                return result.Result;
+                return result;
 
             }
             catch (Exception e)

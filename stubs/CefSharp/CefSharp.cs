@@ -93,7 +93,7 @@ namespace CefSharp.Wpf
     using CefSharp.Enums;
 
     /// <summary>An empty WPF control in place of the browser: it loads nothing and raises no event.</summary>
-    public class ChromiumWebBrowser : ContentControl, IWebBrowser
+    public class ChromiumWebBrowser : ContentControl, IWebBrowser, IDisposable
     {
         public BrowserSettings BrowserSettings { get; } = new BrowserSettings();
 
@@ -111,6 +111,9 @@ namespace CefSharp.Wpf
         public IBrowser GetBrowser() => null;
 
         public void Stop() { }
+
+        /// <summary>Nothing to release: no browser process was started.</summary>
+        public void Dispose() { }
 
         protected virtual void OnVirtualKeyboardRequested(IBrowser browser, TextInputMode inputMode) { }
     }

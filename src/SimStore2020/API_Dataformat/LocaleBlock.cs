@@ -98,7 +98,7 @@ namespace SimStore.SimStore2020.API_Dataformat
                         {
                             enBlock.Add(new LocalBlockItemList { value = item.ToObject<string>() });
                         }
-                        else
+                        else if (item.Type == JTokenType.Object)
                         {
                             var itemList = new LocalBlockItemList();
                             foreach (var localblock_item_block in (item as JObject).Children())
@@ -121,9 +121,9 @@ namespace SimStore.SimStore2020.API_Dataformat
 
                 return result;
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                // Something bad happened
+                Log.Error(e, "SimStore2020, unreadable locale block");
             }
 
             return null;

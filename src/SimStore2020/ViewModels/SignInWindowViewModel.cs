@@ -68,10 +68,9 @@ namespace SimStore.SimStore2020.ViewModels
       {
         try
         {
-          // Process.Start returns null when no new process was started. That case is treated as a
-          // failure, and the URL is shown to the user.
-          if (System.Diagnostics.Process.Start(x.ToString()) == null)
-            throw new Exception("Could not open browser");
+          // Process.Start returns null when a running browser took the page, which is a success
+          // too; only an exception shows the URL to the user.
+          System.Diagnostics.Process.Start(x.ToString())?.Dispose();
         }
         catch (Exception)
         {
