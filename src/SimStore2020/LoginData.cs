@@ -28,6 +28,14 @@ namespace SimStore.SimStore2020
         public DateTime StorageTime { get; set; }
 
         /// <summary>
+        /// A separate record with the same stored values.
+        /// </summary>
+        public LoginData Copy()
+        {
+            return JsonConvert.DeserializeObject<LoginData>(JsonConvert.SerializeObject(this));
+        }
+
+        /// <summary>
         /// A user with a token that has not expired. An offline record counts only until the
         /// offline grace of its subscription ends.
         /// </summary>

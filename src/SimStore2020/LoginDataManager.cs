@@ -66,7 +66,7 @@ namespace SimStore.SimStore2020
             }
             if (needCredential)
             {
-                backup = JsonConvert.DeserializeObject<LoginData>(JsonConvert.SerializeObject(backup));
+                backup = backup.Copy();
                 backup.NeedCredential = true;
             }
             Write(file, backup);

@@ -708,7 +708,7 @@ namespace SimStore.SimStore2020
             {
                 // A copy of the current user is remembered so that a failed switch can roll back to
                 // it; the sign-in that follows changes _loginData in place.
-                _LastLoginData = JsonConvert.DeserializeObject<LoginData>(JsonConvert.SerializeObject(_loginData));
+                _LastLoginData = _loginData.Copy();
 
                 // if logged from another device with same login id, don't update the login information from backup.
                 // this is in addition to device id check in backup function.
