@@ -33,14 +33,14 @@ namespace SimStore.SimStore2020
         private bool GetKeyboardPresent()
         {
             bool isPresent = false;
-            using (var mo = new ManagementObjectSearcher("Select * from Win32_Keyboard"))
-            using (var moc = mo.Get())
+            using (var searcher = new ManagementObjectSearcher("Select * from Win32_Keyboard"))
+            using (var keyboards = searcher.Get())
             {
-                foreach (var mbo in moc)
+                foreach (var keyboard in keyboards)
                 {
-                    foreach (var mbop in ((ManagementObject)mbo).Properties)
+                    foreach (var property in keyboard.Properties)
                     {
-                        if (Convert.ToString(mbop.Value).Contains("USB"))
+                        if (Convert.ToString(property.Value).Contains("USB"))
                         {
                             isPresent = true;
                             // This break leaves only the property loop; the remaining keyboards

@@ -34,7 +34,6 @@ namespace SimStore.SimStore2020
         // Sign-in service methods and parameters.
         public const string GIGYA_ACCOUNT_LOGIN_METHOD_NAME = "accounts.login";
         public const string GIGYA_GET_JWT_METHOD_NAME = "accounts.getJWT";
-        public const string LASTLOGINMETHOD = GIGYA_GET_JWT_METHOD_NAME;
         public const string LOGIN_ID_PARAM_NAME = "loginID";
         public const string PASSWORD_PARAM_NAME = "password";
         public const string TARGET_UID_PARAM_NAME = "targetUID";
@@ -52,8 +51,6 @@ namespace SimStore.SimStore2020
         // Secrets and keys are not part of the source: the settings signInUserKey and
         // signInUserSecret give the key and secret that sign the sign-in requests (default empty).
         public static readonly string GIGYA_SECRET_KEY = ConfigurationManager.AppSettings.Get("signInUserSecret") ?? "";
-        public static readonly string LOGOUTSECRETKEY = GIGYA_SECRET_KEY;
         public static readonly string USER_KEY = ConfigurationManager.AppSettings.Get("signInUserKey") ?? "";
-        public static readonly string USERKEY = USER_KEY;
     }
 }

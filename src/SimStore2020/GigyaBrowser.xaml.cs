@@ -32,7 +32,7 @@ namespace SimStore.SimStore2020
         public string address;
         public string AbsoluteUrl;
         public string[] codePart;
-        public char[] spearator = { '=' };
+        public char[] separator = { '=' };
         public static GigyaBrowser.GigyaLogin Data = null;
         public static UserData _userdata = null;
         public ChromiumWebBrowser_Extended chromeB;
@@ -65,7 +65,7 @@ namespace SimStore.SimStore2020
             chromeB.MenuHandler = new ChromiumCustomMenuHandler();
             // The client id, key and scope are read from the static fields here, so they must be
             // set before the window is constructed.
-            chromeB.Address = GetAddressBasedOnRegistry();
+            chromeB.Address = GetAuthorizationAddress();
             MainGrid.Children.Add(chromeB);
             chromeB.FrameLoadEnd += ChromeB_FrameLoadEnd;
         }
@@ -112,10 +112,10 @@ namespace SimStore.SimStore2020
 
                 if (chromeB.GetBrowser() != null)
                 {
-                    Dispatcher currDispat = System.Windows.Application.Current.Dispatcher;
+                    Dispatcher dispatcher = System.Windows.Application.Current.Dispatcher;
 
-                    if (currDispat != null)
-                        currDispat.Invoke(() =>
+                    if (dispatcher != null)
+                        dispatcher.Invoke(() =>
                         {
                             Mouse.OverrideCursor = null;
                         });
@@ -123,10 +123,10 @@ namespace SimStore.SimStore2020
             }
             // The provider redirects to the registered localhost URI with the authorization code
             // in the query.
-            if (AbsoluteUrl.Contains($"https://localhost:5050/?code="))
+            if (AbsoluteUrl.Contains("https://localhost:5050/?code="))
             {
-                codePart = AbsoluteUrl.Split(spearator, 2, StringSplitOptions.None);
-                address = codePart[1].ToString();
+                codePart = AbsoluteUrl.Split(separator, 2, StringSplitOptions.None);
+                address = codePart[1];
                 // The token request, profile request and long-lived token call run in this order,
                 // because each needs the result of the previous one.
                 Data = Task.Run(async () => await launchAPI()).Result;
@@ -136,11 +136,11 @@ namespace SimStore.SimStore2020
                 {
                     return;
                 }
-                LastLoginTime();
-                Dispatcher currDispat = System.Windows.Application.Current.Dispatcher;
+                RequestIdToken();
+                Dispatcher dispatcher = System.Windows.Application.Current.Dispatcher;
 
-                if (currDispat != null)
-                    currDispat.Invoke(() =>
+                if (dispatcher != null)
+                    dispatcher.Invoke(() =>
                     {
                         chromeB.Stop();
 
@@ -161,12 +161,10 @@ namespace SimStore.SimStore2020
         /// </summary>
         public async Task<GigyaLogin> launchAPI()
         {
-            string iam_code = address;
-
             var accessTokenDict = new Dictionary<string, string>();
 
             accessTokenDict.Add("grant_type", "authorization_code");
-            accessTokenDict.Add("code", iam_code);
+            accessTokenDict.Add("code", address);
             // Must match the redirect URI used in the authorization request, or the provider
             // rejects the code.
             accessTokenDict.Add("redirect_uri", "https://localhost:5050");
@@ -186,8 +184,7 @@ namespace SimStore.SimStore2020
             }
             var respBody = await resp.Content.ReadAsStringAsync();
 
-            GigyaLogin GigyaLogin = JsonConvert.DeserializeObject<GigyaLogin>(respBody);
-            return GigyaLogin;
+            return JsonConvert.DeserializeObject<GigyaLogin>(respBody);
         }
 
         /// <summary>
@@ -209,32 +206,30 @@ namespace SimStore.SimStore2020
             }
             var respBody = await resp.Content.ReadAsStringAsync();
 
-            UserData UserData = JsonConvert.DeserializeObject<UserData>(respBody);
-            return UserData;
+            return JsonConvert.DeserializeObject<UserData>(respBody);
         }
 
         /// <summary>
         /// Requests a long-lived token for the signed-in user and stores it in expirationToken;
         /// returns false on any error code.
         /// </summary>
-        public bool LastLoginTime()
+        public bool RequestIdToken()
         {
 
-            GSRequest loginReq = new GSRequest(_apiKey, Constants.LOGOUTSECRETKEY, Constants.LASTLOGINMETHOD, true) { APIDomain = "eu1.gigya.com" };
-            loginReq.SetParam("targetUID", _userdata.sub);
-            // 7776000 seconds is 90 days (90 × 86400).
-            loginReq.SetParam("expiration", 7776000);
-            loginReq.SetParam("userKey", Constants.USERKEY);
+            GSRequest loginReq = new GSRequest(_apiKey, Constants.GIGYA_SECRET_KEY, Constants.GIGYA_GET_JWT_METHOD_NAME, true) { APIDomain = "eu1.gigya.com" };
+            loginReq.SetParam(Constants.TARGET_UID_PARAM_NAME, _userdata.sub);
+            loginReq.SetParam(Constants.EXPIRATION_PARAM_NAME, Constants.GIGYA_JWT_EXPIRATION_SEC);
+            loginReq.SetParam(Constants.USER_KEY_PARAM_NAME, Constants.USER_KEY);
             GSResponse loginResponse = loginReq.Send();
 
             if (loginResponse.GetErrorCode() == 0)
             {
-                GSObject objj = loginResponse.GetData();
+                GSObject data = loginResponse.GetData();
 
 
                 // Only a zero error code reaches this line; a response without id_token would
                 // throw here.
-                _userdata.expirationToken = objj.GetString("id_token").ToString();
+                _userdata.expirationToken = data.GetString(Constants.ID_TOKEN_PROPERTY_NAME).ToString();
 
                 return true;
             }
@@ -244,7 +239,7 @@ namespace SimStore.SimStore2020
         /// Builds the authorization URL from constant pieces and the current key, client id and
         /// scope.
         /// </summary>
-        private string GetAddressBasedOnRegistry()
+        private string GetAuthorizationAddress()
         {
             return Constants.GIGYA_ADDRESS_HEAD + _apiKey + Constants.GIGYA_ADDRESS_CLIENT_BODY + _clientId
                 + Constants.GIGYA_ADDRESS_SCOPE_BODY + _scope + Constants.GIGYA_ADDRESS_TAIL;

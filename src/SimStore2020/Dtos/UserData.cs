@@ -31,7 +31,7 @@ namespace SimStore.SimStore2020.Dtos
 
     }
 
-    internal class UserDataDto2
+    internal class AccountDto
     {
         public string UID { get; set; }
 

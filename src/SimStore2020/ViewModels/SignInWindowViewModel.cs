@@ -105,8 +105,8 @@ namespace SimStore.SimStore2020.ViewModels
         if (!isSignInSuccessful)
           return;
         
-        var isLastLoginTimeSuccessful = LastLoginTime();
-        if (!isLastLoginTimeSuccessful)
+        var isIdTokenReceived = RequestIdToken();
+        if (!isIdTokenReceived)
           GeneralErrorText = SignInWindowTexts.UndefinedErrorText;
       
         ProcessEndEvent?.Invoke();
@@ -132,7 +132,7 @@ namespace SimStore.SimStore2020.ViewModels
       switch (responseCode)
       {
         case 0:
-          var data = response.GetData<UserDataDto2>();
+          var data = response.GetData<AccountDto>();
           SetUserData(data);
           return true;
         case 403042:
@@ -153,7 +153,7 @@ namespace SimStore.SimStore2020.ViewModels
     /// Relies on sub having been set by SetUserData, so it must run after a successful SignIn.
     /// Stores the returned id token in expirationToken.
     /// </summary>
-    private bool LastLoginTime()
+    private bool RequestIdToken()
     {
       var request = GenerateBasicGsRequest(Constants.GIGYA_GET_JWT_METHOD_NAME);
       request.SetParam(Constants.TARGET_UID_PARAM_NAME, _userDataDto.sub);
@@ -185,7 +185,7 @@ namespace SimStore.SimStore2020.ViewModels
     /// <summary>
     /// Writes into the DTO passed to the constructor, so the caller sees the signed-in user.
     /// </summary>
-    private void SetUserData(UserDataDto2 data)
+    private void SetUserData(AccountDto data)
     {
       _userDataDto.sub = data.UID;
       _userDataDto.email = data.profile.email;
