@@ -164,7 +164,7 @@ namespace SimStore.SimStore2020
                 }
                 catch (Exception ex)
                 {
-                    Log.Error("No Internet connection avaialable: Details " + ex.Message.ToString());
+                    Log.Error("No Internet connection avaialable: Details " + ex.Message);
                     return false;
                 }
             }
@@ -202,10 +202,9 @@ namespace SimStore.SimStore2020
 
         public void ParseStartupArgumentsAsync(string[] args)
         {
-            string strCmdlineInp = GetScenarioCloudWebURL(args);
-            if (strCmdlineInp.IndexOf(Constants.LLEAP_URL, StringComparison.InvariantCultureIgnoreCase) >= 0)
+            string input = GetScenarioCloudWebURL(args);
+            if (input.IndexOf(Constants.LLEAP_URL, StringComparison.InvariantCultureIgnoreCase) >= 0)
             {
-                string input = strCmdlineInp;
                 string collectionID;
                 string loginID = string.Empty;
                 string userID = string.Empty;
@@ -230,7 +229,7 @@ namespace SimStore.SimStore2020
                     // accounts are backed up.
                     if (lastUserList?.Count == 0)
                     {
-                        System.Windows.MessageBox.Show(String.Format(Properties.Resources.NoUserLoggedInInfo, loginID.ToString()), Properties.Resources.NoUserLoggedInTitle, MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
+                        System.Windows.MessageBox.Show(String.Format(Properties.Resources.NoUserLoggedInInfo, loginID), Properties.Resources.NoUserLoggedInTitle, MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
                         _loginData = new LoginData();
                         // An expiry of now marks the current token as already expired before the
                         // sign-in window opens.
@@ -249,15 +248,15 @@ namespace SimStore.SimStore2020
                         // If the login email does not match last logged in user, compare in user list.
                         if (loginID.CompareTo(_loginData.SignInName) != 0 || userID.CompareTo(_loginData.UserID) != 0)
                         {
-                            foreach (LoginData _Userdata in lastUserList)
+                            foreach (LoginData backupUser in lastUserList)
                             {
                                 // Update login data with matching user from backup list
-                                if (loginID.CompareTo(_Userdata.SignInName) == 0 && userID.CompareTo(_Userdata.UserID) == 0)
+                                if (loginID.CompareTo(backupUser.SignInName) == 0 && userID.CompareTo(backupUser.UserID) == 0)
                                 {
                                     foundActiveUserInBackup = true;
                                     // Task.Run plus .Result blocks the caller without resuming on
                                     // the UI synchronization context.
-                                    int error = Task.Run(async () => await SwitchLoginUser(_Userdata)).Result;
+                                    int error = Task.Run(async () => await SwitchLoginUser(backupUser)).Result;
                                     if (error == Constants.SWITCHUSER_LOGIN_PENDING)
                                     {
                                         // Pending means the stored account has no usable token or
@@ -315,16 +314,13 @@ namespace SimStore.SimStore2020
                     else if (constraint.StartsWith(Constants.LLEAP_COLLECTION_URL, StringComparison.InvariantCultureIgnoreCase))
                     {
                         string[] collectionSubs = { Constants.LLEAP_COLLECTION_URL, "?username=" };
-                        string[] strFinalCollectionSubs = constraint.Split(collectionSubs, System.StringSplitOptions.None);
-                        collectionID = strFinalCollectionSubs[1];
+                        collectionID = constraint.Split(collectionSubs, System.StringSplitOptions.None)[1];
 
                         _forcedScenarioIDs.Clear();
 
-                        CollectionsSimplified collectionsSimplified = null;
-                       
                         // for the case where collection data is not loaded yet.
                         // added api call.
-                        collectionsSimplified = GetCollections();
+                        CollectionsSimplified collectionsSimplified = GetCollections();
 
                         // Collections may not be loaded yet at startup, so they are fetched from
                         // the API for this collection id.
@@ -335,16 +331,16 @@ namespace SimStore.SimStore2020
 
                         if (collectionsSimplified?.Collections != null)
                         {
-                            foreach (var _collectionSimplfied in collectionsSimplified.Collections)
+                            foreach (var collection in collectionsSimplified.Collections)
                             {
 
                                 // Every scenario in the matching collection becomes forced, in
                                 // collection order.
-                                if (_collectionSimplfied._id.Equals(collectionID, StringComparison.InvariantCultureIgnoreCase))
+                                if (collection._id.Equals(collectionID, StringComparison.InvariantCultureIgnoreCase))
                                 {
-                                    foreach (var _scenario in _collectionSimplfied.scenarios)
+                                    foreach (var scenario in collection.scenarios)
                                     {
-                                        _forcedScenarioIDs.Add(_scenario._id);
+                                        _forcedScenarioIDs.Add(scenario._id);
                                     }
                                 }
                             }
@@ -370,7 +366,7 @@ namespace SimStore.SimStore2020
             }
             catch (Exception e)
             {
-                Log.Error("Exception in GetSimplifiedCollections" + e.Message.ToString());
+                Log.Error("Exception in GetSimplifiedCollections" + e.Message);
             }
             return _ContentManager.Collections;
         }
@@ -378,23 +374,22 @@ namespace SimStore.SimStore2020
         public List<string> GetForcedScenarioFiles()
         {
             List<string> scenarioFiles = new List<string>();
-            foreach (string sceneFileID in _forcedScenarioIDs)
+            foreach (string scenarioID in _forcedScenarioIDs)
             {
-                ScenarioSimplified scenario = FindScenarioByID(sceneFileID);
+                ScenarioSimplified scenario = FindScenarioByID(scenarioID);
                 if (scenario != null)
                 {
-                    var scenfile = FindScenarioFile(scenario);
-                    if (scenfile != null )
+                    var scenarioFile = FindScenarioFile(scenario);
+                    if (scenarioFile != null )
                     {
                         // A .patientcase file is replaced by the patient file it refers to.
-                        if (scenfile.EndsWith(".patientcase", StringComparison.InvariantCultureIgnoreCase))
+                        if (scenarioFile.EndsWith(".patientcase", StringComparison.InvariantCultureIgnoreCase))
                         {
-                            string realpatientidfile = FindPatientByFile(scenfile);
-                            scenarioFiles.Add(realpatientidfile);
+                            scenarioFiles.Add(FindPatientByFile(scenarioFile));
                         }
                         else
                         {
-                            scenarioFiles.Add(scenfile);
+                            scenarioFiles.Add(scenarioFile);
                         }
                     }
                 }
@@ -403,7 +398,7 @@ namespace SimStore.SimStore2020
                     // lleap collection URLs are script specific and not TE specific
                     // adding check for scenario before going ahead with simbclient creation to avoid
                     // multiple instances of te.
-                    scenarioFiles.Add(sceneFileID);
+                    scenarioFiles.Add(scenarioID);
                 }
             }
             return scenarioFiles;
@@ -596,8 +591,7 @@ namespace SimStore.SimStore2020
                 {
                     // Sign-out is not awaited, and the local account is cleared regardless of what
                     // the server returns.
-                    var result = Task.Run(async () => await _api.SignOut());
-                    var apiStatusCode = _api.ApiException.StatusCode;
+                    Task.Run(async () => await _api.SignOut());
                 }
                 catch (Exception e)
                 {
@@ -618,27 +612,27 @@ namespace SimStore.SimStore2020
 
         public bool DeleteUser(string userEmail)
         {
-            var urlPath = Path.Combine(
+            var userFolder = Path.Combine(
                     Environment.GetFolderPath(
                         Environment.SpecialFolder.ApplicationData),
                     "Example Vendor",
                     "SimStore2020",
                     "SimStoreUserBackup");
 
-            if (Directory.Exists(urlPath))
+            if (Directory.Exists(userFolder))
             {
-                string[] scenFiles = Directory.GetFiles(urlPath);
+                string[] userFiles = Directory.GetFiles(userFolder);
 
-                if (scenFiles.Length == 0)
+                if (userFiles.Length == 0)
                 {
                     return false;
                 }
 
-                foreach (string scen in scenFiles)
+                foreach (string userFile in userFiles)
                 {
                     // The first backup file whose email matches is deleted. Files that cannot be
                     // read still produce a blank record, which does not match.
-                    string json = CryptHelper.DecryptStorageFile(scen);
+                    string json = CryptHelper.DecryptStorageFile(userFile);
                     LoginData userData = new LoginData();
 
                     try
@@ -652,7 +646,7 @@ namespace SimStore.SimStore2020
                     
                     if (userData.Email_ID == userEmail)
                     {
-                        File.Delete(scen);
+                        File.Delete(userFile);
                         return true;
                     }
                 }     
@@ -668,8 +662,6 @@ namespace SimStore.SimStore2020
             _isSwitchUserInProgress = true;
             if (this.Login())
             {
-                new LoginData();
-
                 _syncInProgress = false;
 
                 error = Constants.SWITCHUSER_LOGIN_SUCCESS;
@@ -698,7 +690,7 @@ namespace SimStore.SimStore2020
         // Switch login user from back up data. 
         // update login information and subscription, if token is expired 
         // ask for password and login again. 
-                public async Task<int> SwitchLoginUser(LoginData _loginUserData) 
+        public async Task<int> SwitchLoginUser(LoginData loginUserData) 
         {
             _syncInProgress = true;
 
@@ -712,7 +704,7 @@ namespace SimStore.SimStore2020
 
                 // if logged from another device with same login id, don't update the login information from backup.
                 // this is in addition to device id check in backup function.
-                if (_loginUserData.UserID == null)
+                if (loginUserData.UserID == null)
                 {
                     _loginData = new LoginData();                   
                     _loginData.TokenExpiration = System.DateTime.MinValue;
@@ -720,11 +712,11 @@ namespace SimStore.SimStore2020
                     _loginDataManager.StoreDataToStorageFile(_loginData);
                 }
 
-                if (!String.IsNullOrEmpty(_loginUserData?.AccessToken) && !_loginUserData.NeedCredential)
+                if (!String.IsNullOrEmpty(loginUserData?.AccessToken) && !loginUserData.NeedCredential)
                 {
                     // A stored token that does not need credentials lets the switch happen without
                     // a password, but only if the subscription refresh succeeds.
-                    _loginData = _loginUserData;
+                    _loginData = loginUserData;
                     _syncInProgress = false;
 
                     if (UpdateSubscription())
@@ -746,12 +738,12 @@ namespace SimStore.SimStore2020
             else
             {
                 _syncInProgress = false;
-                if (_loginUserData.Email_ID != null)
+                if (loginUserData.Email_ID != null)
                 {
                     // Offline, the chosen account is stored as offline-signed-in and reloaded. It
                     // counts only if the storage reload reports it as logged in.
-                    _loginUserData.OfflineButSignedIn = true;
-                    _loginDataManager.StoreDataToStorageFile(_loginUserData);
+                    loginUserData.OfflineButSignedIn = true;
+                    _loginDataManager.StoreDataToStorageFile(loginUserData);
                     _loginDataManager.UpdateFromStorageFile(ref _loginData);
 
                     if (_loginData.IsLoggedIn) 
@@ -824,7 +816,7 @@ namespace SimStore.SimStore2020
             return ListOfLoginData;
         }
 
-        public string getOfflineUserStoredFile(LoginData _switchUserlogInData)
+        public string getOfflineUserStoredFile(LoginData switchUserLoginData)
         {
             // offline mode - check for the backup user list and return login info for selected user. 
 
@@ -837,16 +829,16 @@ namespace SimStore.SimStore2020
 
             if (Directory.Exists(userFolder))
             {
-                string[] scenFiles = Directory.GetFiles(userFolder);
+                string[] userFiles = Directory.GetFiles(userFolder);
 
-                if (scenFiles.Length == 0)
+                if (userFiles.Length == 0)
                 {
                     return null;
                 }
 
-                foreach (string scen in scenFiles)
+                foreach (string userFile in userFiles)
                 {
-                    string json = CryptHelper.DecryptStorageFile(scen);
+                    string json = CryptHelper.DecryptStorageFile(userFile);
                     LoginData userData = new LoginData();
 
                     try
@@ -859,9 +851,9 @@ namespace SimStore.SimStore2020
                     }
 
                     // The match is on UserID only, and the first matching file is returned.
-                    if (userData.UserID == _switchUserlogInData.UserID)
+                    if (userData.UserID == switchUserLoginData.UserID)
                     {
-                        return scen;
+                        return userFile;
                     }
                 }
             }
@@ -876,9 +868,9 @@ namespace SimStore.SimStore2020
                 // cleared, since deletion needs the UserID.
                 if (!String.IsNullOrEmpty(_loginData?.UserID) && GetCollections().Collections != null)
                 {
-                    foreach (var _collection in GetCollections().Collections)
+                    foreach (var collection in GetCollections().Collections)
                     {
-                        _content.DeleteCollectionScenarios(_loginData.UserID, _collection);
+                        _content.DeleteCollectionScenarios(_loginData.UserID, collection);
                     }
                 }
                 // The backup entry is updated before the current login is wiped, while its data
