@@ -101,16 +101,16 @@ namespace SimStore.SimStore2020.API_Dataformat
                         else if (item.Type == JTokenType.Object)
                         {
                             var itemList = new LocalBlockItemList();
-                            foreach (var localblock_item_block in (item as JObject).Children())
+                            foreach (var child in item.Children())
                             {
-                                if (localblock_item_block is JProperty)
+                                if (child is JProperty property)
                                 {
-                                    if ((localblock_item_block as JProperty).Name == "items")
-                                        itemList.items = (localblock_item_block as JProperty).Value.ToObject<List<LocalBlockItemList.LocalBlockItem>>();
-                                    if ((localblock_item_block as JProperty).Name == "content")
-                                        itemList.content = (localblock_item_block as JProperty).Value.ToObject<List<string>>();
-                                    if ((localblock_item_block as JProperty).Name == "file")
-                                        itemList.file = (localblock_item_block as JProperty).Value.ToObject<ReferencedAttachmentFile>();
+                                    if (property.Name == "items")
+                                        itemList.items = property.Value.ToObject<List<LocalBlockItemList.LocalBlockItem>>();
+                                    if (property.Name == "content")
+                                        itemList.content = property.Value.ToObject<List<string>>();
+                                    if (property.Name == "file")
+                                        itemList.file = property.Value.ToObject<ReferencedAttachmentFile>();
                                 }
                             }
                             enBlock.Add(itemList);
@@ -211,14 +211,6 @@ namespace SimStore.SimStore2020.API_Dataformat
                     foreach (string contentitem in body)
                     {
                         sb.Append(contentitem);
-                    }
-                }
-
-                if (attachment != null)
-                {
-                    if (attachment.asset != null)
-                    {
-                        string asset = attachment.asset._ref;
                     }
                 }
 

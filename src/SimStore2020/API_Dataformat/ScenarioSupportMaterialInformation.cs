@@ -180,7 +180,6 @@ namespace SimStore.SimStore2020.API_Dataformat
             if (segment.Equals("image-"))
             {
                 url = config.imageBaseUrl;
-                segment = "image-";
             }
 
 
@@ -202,24 +201,24 @@ namespace SimStore.SimStore2020.API_Dataformat
         {
             if (blocks != null)
             {
-                foreach (LocaleBlock guidreflection_blocks in blocks)
+                foreach (LocaleBlock localeBlock in blocks)
                 {
-                    if (guidreflection_blocks.map != null)
+                    if (localeBlock.map != null)
                     {
-                        if (guidreflection_blocks.map.Values != null)
+                        if (localeBlock.map.Values != null)
                         {
-                            foreach (List<LocalBlockItemList> block in guidreflection_blocks.map.Values)
+                            foreach (List<LocalBlockItemList> block in localeBlock.map.Values)
                             {
                                 foreach (LocalBlockItemList block_item in block)
                                 {
 
                                     if (block_item.items != null)
                                     {
-                                        foreach (LocalBlockItemList.LocalBlockItem localblocklist_items_json in block_item.items)
+                                        foreach (LocalBlockItemList.LocalBlockItem item in block_item.items)
                                         {
-                                            if (config != null && localblocklist_items_json.attachment != null && localblocklist_items_json.attachment.asset != null && !string.IsNullOrEmpty(localblocklist_items_json.attachment.asset._ref))
+                                            if (config != null && item.attachment != null && item.attachment.asset != null && !string.IsNullOrEmpty(item.attachment.asset._ref))
                                             {
-                                                AddRefFile(config, ref list, localblocklist_items_json.attachment.asset._ref);
+                                                AddRefFile(config, ref list, item.attachment.asset._ref);
                                             }
                                         }
                                     }
@@ -238,8 +237,7 @@ namespace SimStore.SimStore2020.API_Dataformat
         public void FindFileURLs(APIConfig config, ref List<DownloadItem> list)
         {
             // iterate all properties
-            PropertyInfo[] myPropertyInfo = typeof(ScenarioSupportMaterialInformation).GetProperties(BindingFlags.Public | BindingFlags.Instance);
-            foreach (PropertyInfo info in myPropertyInfo)
+            foreach (PropertyInfo info in typeof(ScenarioSupportMaterialInformation).GetProperties(BindingFlags.Public | BindingFlags.Instance))
             {
                 try
                 {
@@ -332,7 +330,7 @@ namespace SimStore.SimStore2020.API_Dataformat
 
                 if (coDevOne != null)
                 {
-                    if (!string.IsNullOrEmpty(coDevOne.logo) && !string.IsNullOrEmpty(coDevOne.logo))
+                    if (!string.IsNullOrEmpty(coDevOne.logo))
                     {
                         list.Add(new DownloadItem(coDevOne.logo));
                     }
@@ -367,44 +365,44 @@ namespace SimStore.SimStore2020.API_Dataformat
 
                     if (config != null && patientOverview.medicalHistory != null && patientOverview.medicalHistory.attachments != null)
                     {
-                        foreach (ReferencedAttachmentFile attachement in patientOverview.medicalHistory.attachments)
+                        foreach (ReferencedAttachmentFile attachment in patientOverview.medicalHistory.attachments)
                         {
-                            if (attachement.asset != null && attachement.asset._ref != null)
+                            if (attachment.asset != null && attachment.asset._ref != null)
                             {
-                                AddRefFile(config, ref list, attachement.asset._ref);
+                                AddRefFile(config, ref list, attachment.asset._ref);
                             }
                         }
                     }
 
                     if (config != null && patientOverview.diagnostics != null && patientOverview.diagnostics.attachments != null)
                     {
-                        foreach (ReferencedAttachmentFile attachement in patientOverview.diagnostics.attachments)
+                        foreach (ReferencedAttachmentFile attachment in patientOverview.diagnostics.attachments)
                         {
-                            if (attachement.asset != null && !string.IsNullOrEmpty(attachement.asset._ref))
+                            if (attachment.asset != null && !string.IsNullOrEmpty(attachment.asset._ref))
                             {
-                                AddRefFile(config, ref list, attachement.asset._ref);
+                                AddRefFile(config, ref list, attachment.asset._ref);
                             }
                         }
                     }
 
                     if (config != null && patientOverview.clinicalFindings != null && patientOverview.clinicalFindings.attachments != null)
                     {
-                        foreach (ReferencedAttachmentFile attachement in patientOverview.clinicalFindings.attachments)
+                        foreach (ReferencedAttachmentFile attachment in patientOverview.clinicalFindings.attachments)
                         {
-                            if (attachement.asset != null && !string.IsNullOrEmpty(attachement.asset._ref))
+                            if (attachment.asset != null && !string.IsNullOrEmpty(attachment.asset._ref))
                             {
-                                AddRefFile(config, ref list, attachement.asset._ref);
+                                AddRefFile(config, ref list, attachment.asset._ref);
                             }
                         }
                     }
 
                     if (config != null && patientOverview.providersOrders != null && patientOverview.providersOrders.attachments != null)
                     {
-                        foreach (ReferencedAttachmentFile attachement in patientOverview.providersOrders.attachments)
+                        foreach (ReferencedAttachmentFile attachment in patientOverview.providersOrders.attachments)
                         {
-                            if (attachement.asset != null && !string.IsNullOrEmpty(attachement.asset._ref))
+                            if (attachment.asset != null && !string.IsNullOrEmpty(attachment.asset._ref))
                             {
-                                AddRefFile(config, ref list, attachement.asset._ref);
+                                AddRefFile(config, ref list, attachment.asset._ref);
                             }
                         }
                     }
