@@ -101,16 +101,16 @@ namespace SimStore
         }
 
 
-        [DllImport("kernel32.dll")]
+        [DllImport(Kernel32_DllName)]
         private static extern bool AllocConsole();
 
-        [DllImport("kernel32.dll")]
+        [DllImport(Kernel32_DllName)]
         private static extern bool FreeConsole();
 
-        [DllImport("kernel32.dll")]
+        [DllImport(Kernel32_DllName)]
         private static extern IntPtr GetConsoleWindow();
 
-        [DllImport("kernel32.dll")]
+        [DllImport(Kernel32_DllName)]
         private static extern int GetConsoleOutputCP();
 
         private const string Kernel32_DllName = "kernel32.dll";
@@ -222,14 +222,14 @@ namespace SimStore
             List<string> removedScenarios;
             string syncInfo;
             int updateCount;
-            DateTime startT1 = DateTime.Now;
+            DateTime startTime = DateTime.Now;
             while (true)
             {
                 try
                 {
                     Result res = SimboxManager.SyncTick(out updateCount, out syncInfo, out removedScenarios);
                     // WaitTimeout polls again at once until the 2-second check below gives up.
-                    if (res == Result.WaitTimeout && (DateTime.Now - startT1).TotalSeconds <= 2)
+                    if (res == Result.WaitTimeout && (DateTime.Now - startTime).TotalSeconds <= 2)
                         continue;
                     else if (res == Result.UpdateAvailable)
                     {
@@ -250,7 +250,7 @@ namespace SimStore
                     }
 
                     // No answer from server within 2 seconds
-                    if ((DateTime.Now - startT1).TotalSeconds > 2)
+                    if ((DateTime.Now - startTime).TotalSeconds > 2)
                     {
                         Console.WriteLine("Error: No answer from server in time");
                         return false;

@@ -88,18 +88,18 @@ namespace SimStore
                     {
                         if (isInit)
                         {
-                            WriteRawLine(writer, LogLevel.Info, $"Log started");
-                            WriteRawLine(writer, LogLevel.Info, $"Date:" + string.Format(TimeFormat, startTime));
-                            WriteRawLine(writer, LogLevel.Info, $"File:" + path);
+                            WriteRawLine(writer, LogLevel.Info, "Log started");
+                            WriteRawLine(writer, LogLevel.Info, "Date:" + string.Format(TimeFormat, startTime));
+                            WriteRawLine(writer, LogLevel.Info, "File:" + path);
                             try
                             {
-                                WriteRawLine(writer, LogLevel.Info, $"Assembly version:" + System.Reflection.Assembly.GetEntryAssembly()?.GetName()?.Version);
+                                WriteRawLine(writer, LogLevel.Info, "Assembly version:" + System.Reflection.Assembly.GetEntryAssembly()?.GetName()?.Version);
                             }
                             catch { }
-                            WriteRawLine(writer, LogLevel.Info, $"Value enclosed in square brackets is milliseconds since program start and log level");
+                            WriteRawLine(writer, LogLevel.Info, "Value enclosed in square brackets is milliseconds since program start and log level");
                         }
 
-                        WriteRawLine(writer, requestedLevel, $"{message}");
+                        WriteRawLine(writer, requestedLevel, message);
                         writer.Flush();
                     }
                 }

@@ -286,13 +286,13 @@ namespace SimStore
       this.UpdateSyncItem(System.IO.Path.GetFileName(e.Filename), e.result);
     }
 
-    private void UpdateSyncItem(string _filename, Result result)
+    private void UpdateSyncItem(string filename, Result result)
     {
 
       // A scenario file matches its scenario row before its material row, because both rows carry
       // ScenarioFilename and the scenario row is added first. If nothing matches, idx is -1, and
       // the block below marks the first row as ongoing.
-      SyncItem si = this.SyncItems.FirstOrDefault(x => x.ScenarioFilename == _filename || x.MaterialFilename == _filename);
+      SyncItem si = this.SyncItems.FirstOrDefault(x => x.ScenarioFilename == filename || x.MaterialFilename == filename);
       int idx = this.SyncItems.IndexOf(si);
       if (si != null)
       {
@@ -460,18 +460,18 @@ namespace SimStore
       {
         this.ticking = true;
         int progress;
-        string _status;
+        string status;
         List<string> failedImports;
         // Any result other than SYNC_ONGOING ends the sync. SUCCESS can still carry failed
         // imports, which are reported as errors.
-        Result res = SimboxManager.SyncTick(out progress, out _status, out failedImports);
-        if ((res == Result.SYNC_ONGOING))
+        Result res = SimboxManager.SyncTick(out progress, out status, out failedImports);
+        if (res == Result.SYNC_ONGOING)
         {
           this.Percentage = progress;
           // An empty status keeps the previous text on screen.
-          if (_status.Length > 0)
+          if (status.Length > 0)
           {
-            this.StatusText = _status;
+            this.StatusText = status;
           }
         }
         else

@@ -8,8 +8,7 @@ namespace SimStore {
 	/// </summary>
 	public class ViewFactoryWindow<TWindow> : IViewFactory where TWindow : Window {
 		public IView Create() {
-			var window = new ViewWindow((TWindow)Activator.CreateInstance(typeof(TWindow)));
-			return window;
+			return new ViewWindow((TWindow)Activator.CreateInstance(typeof(TWindow)));
 		}
 
 		private class ViewWindow : IView {

@@ -165,11 +165,11 @@ namespace SimStore
             ZipInputStream s = new ZipInputStream(File.OpenRead(_zipArchive));
             ZipEntry theEntry;
 
-			const int sSingleBufferLen = 2048;
-			int SIZE = sSingleBufferLen;
+			const int BufferLength = 2048;
+			int bytesToRead = BufferLength;
 			int extraBytes = 0;
 
-			var buffer = new byte[sSingleBufferLen];
+			var buffer = new byte[BufferLength];
 			try
             {
                 //
@@ -185,7 +185,7 @@ namespace SimStore
                         {
                             // Bytes carried over from the previous pass sit at the start of the
                             // buffer. The read appends after them, and amountRead counts them too.
-                            var amountRead = s.Read(buffer, extraBytes, SIZE) + extraBytes;
+                            var amountRead = s.Read(buffer, extraBytes, bytesToRead) + extraBytes;
                             // Read returns 0 at the end of the entry, which leaves amountRead
                             // equal to the carried bytes.
                             if (amountRead <= extraBytes)
@@ -202,14 +202,14 @@ namespace SimStore
                                 // odd number of bytes. put last byte in beginning for next iteration, process the rest
                                 txtData = encoding.GetString(buffer,0,amountRead-1);
                                 extraBytes = 1;
-                                SIZE = sSingleBufferLen - 1;
+                                bytesToRead = BufferLength - 1;
                                 buffer[0] = buffer[amountRead - 1];
                             }
                             else
                             {
                                 txtData = encoding.GetString(buffer,0, amountRead);
                                 extraBytes = 0;
-                                SIZE = sSingleBufferLen;
+                                bytesToRead = BufferLength;
                             }
 
 							sb.Append(txtData);

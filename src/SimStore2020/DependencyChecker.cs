@@ -2,7 +2,6 @@ using Microsoft.Win32;
 
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace SimStore.SimStore2020
 {
@@ -161,7 +160,7 @@ namespace SimStore.SimStore2020
 			var result = new Dictionary<RedistributablePackageVersion, bool>();
 			installed = string.Empty;
 			notInstalled = string.Empty;
-			foreach (RedistributablePackageVersion redistributablePackageVersion in Enum.GetValues(typeof(RedistributablePackageVersion)).Cast<RedistributablePackageVersion>())
+			foreach (RedistributablePackageVersion redistributablePackageVersion in Enum.GetValues(typeof(RedistributablePackageVersion)))
 			{
 				var isthere = IsInstalled(redistributablePackageVersion);
 				result.Add(redistributablePackageVersion, isthere);

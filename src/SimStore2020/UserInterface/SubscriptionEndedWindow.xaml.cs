@@ -31,7 +31,7 @@ namespace SimStore.SimStore2020.UserInterface
     {
       try
       {
-        var UriToLaunch = e.Uri;
+        var uriToLaunch = e.Uri;
 
         // workaround for Windows bug: https://social.msdn.microsoft.com/Forums/en-US/326a35c0-4751-4d7b-8f37-20a95802f76a/default-pdf-browse-control-for-windows-10-chromeedge
         // And default PDF application in Windows 10 changed from Acrobat Reader to Edge, but 
@@ -43,10 +43,10 @@ namespace SimStore.SimStore2020.UserInterface
           // original URI. Only a major version of exactly 10 switches to the microsoft-edge:
           // protocol.
           if (Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentMajorVersionNumber", null) is int buildNumber && buildNumber == 10)
-            UriToLaunch = new Uri("microsoft-edge:" + e.Uri.AbsoluteUri);
+            uriToLaunch = new Uri("microsoft-edge:" + e.Uri.AbsoluteUri);
         }
 
-        Process.Start(new ProcessStartInfo(UriToLaunch.AbsoluteUri));
+        Process.Start(new ProcessStartInfo(uriToLaunch.AbsoluteUri));
         e.Handled = true;
       }
       catch (Exception ex)
@@ -63,7 +63,7 @@ namespace SimStore.SimStore2020.UserInterface
     private void GoSimStoreButon_Click(object sender, RoutedEventArgs e)
     {
       // Opens the store site in the default browser, then closes the dialog.
-      Process.Start(new ProcessStartInfo("https://scenariocloud.example"));
+      Process.Start(new ProcessStartInfo(Constants.DEFAULT_SCENARIO_CLOUD_URL));
       Close();
     }
   }
