@@ -37,7 +37,7 @@ namespace SimStore.SimStore2020
         public static UserData _userdata = null;
         public ChromiumWebBrowser_Extended chromeB;
         public HttpClient client = new HttpClient();
-        public HttpClient client1 = new HttpClient();
+        public HttpClient userInfoClient = new HttpClient();
 
         public GigyaBrowser()
         {
@@ -199,7 +199,7 @@ namespace SimStore.SimStore2020
 
             HttpContent formUrlEncodedContent = new FormUrlEncodedContent(accessTokenDict);
 
-            var resp = await client1.PostAsync("https://fidm.eu1.gigya.com/oidc/op/v1.0/" + _apiKey + "/userinfo", formUrlEncodedContent);
+            var resp = await userInfoClient.PostAsync("https://fidm.eu1.gigya.com/oidc/op/v1.0/" + _apiKey + "/userinfo", formUrlEncodedContent);
             if (!resp.IsSuccessStatusCode)
             {
                 return null;

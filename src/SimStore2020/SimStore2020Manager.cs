@@ -1441,10 +1441,10 @@ namespace SimStore.SimStore2020
             {
                 Log.Error(e, "SimStore2020, sync exception");
                 _syncInProgress = false;
-                SyncResult syncResu = new SyncResult();
-                syncResu.UpdatesFound = true;
-                syncResu.Errors.Add(new SyncError(SyncErrorID.Failed_to_sync_collection));
-                return syncResu;
+                SyncResult failedResult = new SyncResult();
+                failedResult.UpdatesFound = true;
+                failedResult.Errors.Add(new SyncError(SyncErrorID.Failed_to_sync_collection));
+                return failedResult;
             }
         }
 
