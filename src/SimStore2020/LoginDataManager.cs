@@ -6,8 +6,8 @@ namespace SimStore.SimStore2020
 {
     /// <summary>
     /// Stores the current login and one backup per signed-in user, encrypted, in
-    /// ApplicationData\Example Vendor\SimStore2020. SimStore2020Manager reads the backup folder
-    /// directly for the user list.
+    /// ApplicationData\Example Vendor\SimStore2020. SimStore2020Manager lists, finds and
+    /// deletes the backups in BackupFolder itself.
     /// </summary>
     public class LoginDataManager
     {
@@ -18,7 +18,7 @@ namespace SimStore.SimStore2020
 
         private static string LoginFile => Path.Combine(StorageFolder, "SimStoreLogin.dat");
 
-        private static string BackupFolder => Path.Combine(StorageFolder, "SimStoreUserBackup");
+        internal static string BackupFolder => Path.Combine(StorageFolder, "SimStoreUserBackup");
 
         /// <summary>
         /// Replaces data with the stored login. A missing file leaves data as it is; a record that

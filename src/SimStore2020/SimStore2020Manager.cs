@@ -612,12 +612,7 @@ namespace SimStore.SimStore2020
 
         public bool DeleteUser(string userEmail)
         {
-            var userFolder = Path.Combine(
-                    Environment.GetFolderPath(
-                        Environment.SpecialFolder.ApplicationData),
-                    "Example Vendor",
-                    "SimStore2020",
-                    "SimStoreUserBackup");
+            var userFolder = LoginDataManager.BackupFolder;
 
             if (Directory.Exists(userFolder))
             {
@@ -758,12 +753,7 @@ namespace SimStore.SimStore2020
 
         public List<LoginData> GetBackupUserList()
         {
-            var userFolder = Path.Combine(
-                Environment.GetFolderPath(
-                    Environment.SpecialFolder.ApplicationData),
-                               "Example Vendor",
-                               "SimStore2020",
-               "SimStoreUserBackup");
+            var userFolder = LoginDataManager.BackupFolder;
 
             List<LoginData> ListOfLoginData = new List<LoginData>();
 
@@ -820,12 +810,7 @@ namespace SimStore.SimStore2020
         {
             // offline mode - check for the backup user list and return login info for selected user. 
 
-            var userFolder = Path.Combine(
-                Environment.GetFolderPath(
-                    Environment.SpecialFolder.ApplicationData),
-                               "Example Vendor",
-                               "SimStore2020",
-               "SimStoreUserBackup");
+            var userFolder = LoginDataManager.BackupFolder;
 
             if (Directory.Exists(userFolder))
             {
