@@ -29,7 +29,7 @@ namespace SimStore
         /// <summary>
         /// This is derived from the file version, and a version= argument overrides it.
         /// </summary>
-        private static double productVersion = ProductVersion; //gets set to application version
+        private static double productVersion = SimStoreManager.ProductVersion; //gets set to application version
         private static string command = "";
         private static TextWriter logWriter = null;
 
@@ -298,20 +298,6 @@ namespace SimStore
         private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
             MessageBox.Show("WPF Unhandled exception: " + e.Exception.ToString());
-        }
-
-
-        /// <summary>
-        /// Returns the Application Version e.g. 13.2 
-        /// </summary>
-        private static double ProductVersion
-        {
-            get
-            {
-                FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
-                // Read as a version= argument is, so 13.2 gives 13.2 and 13.10 gives 13.1.
-                return double.Parse(versionInfo.ProductMajorPart + "." + versionInfo.ProductMinorPart, CultureInfo.InvariantCulture);
-            }
         }
 
 		protected override void OnStartup(StartupEventArgs e)

@@ -117,7 +117,10 @@ namespace SimStore
       }
     }
 
-    private static double ProductVersion
+    /// <summary>
+    /// The application version, e.g. 13.2; App starts with it too.
+    /// </summary>
+    internal static double ProductVersion
     {
       get
       {
